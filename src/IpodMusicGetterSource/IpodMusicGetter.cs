@@ -62,7 +62,7 @@ namespace IpodMusicGetter
             GC.Collect();
 
             dsprogress = 0;
-            sourceDirectories = Directory.GetDirectories(ipodsource + @"\music");
+            sourceDirectories = Directory.GetDirectories(Path.Combine(ipodsource, "Music"));
 
             string[] items1 = new string[sourceDirectories.Length / 2];
             for (int i = 0; i < items1.Length; i++)
@@ -101,17 +101,17 @@ namespace IpodMusicGetter
                 if (file.EndsWith("m4p"))
                 {
                     var tag = ReadTagFromFile(file);
-                    File.Copy(file, folderdestination + @"\" + ToFileName(tag.Artist + @" - " + tag.Title.Replace("*", "") + ".m4p"), true);
+                    File.Copy(file, Path.Combine(folderdestination, ToFileName(tag.Artist + @" - " + tag.Title.Replace("*", "") + ".m4p")), true);
                 }
                 else if (file.EndsWith("m4a"))
                 {
                     var tag = ReadTagFromFile(file);
-                    File.Copy(file, folderdestination + @"\" + ToFileName(tag.Artist + @" - " + tag.Title.Replace("*", "") + ".m4a"), true);
+                    File.Copy(file, Path.Combine(folderdestination, ToFileName(tag.Artist + @" - " + tag.Title.Replace("*", "") + ".m4a")), true);
                 }
                 else if (file.EndsWith("mp3"))
                 {
                     FileStream fShortcut = new FileStream(file, FileMode.Open, FileAccess.Read);
-                    StreamReader sw = new StreamReader(fShortcut, System.Text.Encoding.Default);
+                    StreamReader sw = new StreamReader(fShortcut, System.Text.Encoding.GetEncoding(1252));
                     string info = sw.ReadToEnd();
                     if (info.Contains("TIT2"))
                     {
@@ -120,7 +120,7 @@ namespace IpodMusicGetter
                             try
                             {
                                 var tag = ReadID3v22TagFromInfo(info);
-                                File.Copy(file, folderdestination + @"\" + ToFileName(tag.Artist + @" - " + tag.Title + ".mp3"), true);
+                                File.Copy(file, Path.Combine(folderdestination, ToFileName(tag.Artist + @" - " + tag.Title + ".mp3")), true);
                                 sw.Dispose();
                                 fShortcut.Dispose();
                                 continue;
@@ -135,7 +135,7 @@ namespace IpodMusicGetter
                         try
                         {
                             var tag = ReadID3v2TagFromInfo(info);
-                            File.Copy(file, folderdestination + @"\" + ToFileName(tag.Artist + @" - " + tag.Title + ".mp3"), true);
+                            File.Copy(file, Path.Combine(folderdestination, ToFileName(tag.Artist + @" - " + tag.Title + ".mp3")), true);
                             sw.Dispose();
                             fShortcut.Dispose();
                             continue;
@@ -149,7 +149,7 @@ namespace IpodMusicGetter
                         try
                         {
                             var tag = ID3EBytesToID3EStruct(ReadID3EFromFileToByte(file));
-                            File.Copy(file, folderdestination + @"\" + ToFileName(tag.Artist + @" - " + tag.Title + ".mp3"), true);
+                            File.Copy(file, Path.Combine(folderdestination, ToFileName(tag.Artist + @" - " + tag.Title + ".mp3")), true);
                             sw.Dispose();
                             fShortcut.Dispose();
                             continue;
@@ -163,7 +163,7 @@ namespace IpodMusicGetter
                         try
                         {
                             var tag = ID3BytesToID3Struct(ReadID3FromFileToByte(file));
-                            File.Copy(file, folderdestination + @"\" + ToFileName(tag.Artist + @" - " + tag.Title + ".mp3"), true);
+                            File.Copy(file, Path.Combine(folderdestination, ToFileName(tag.Artist + @" - " + tag.Title + ".mp3")), true);
                             sw.Dispose();
                             fShortcut.Dispose();
                             continue;
@@ -177,7 +177,7 @@ namespace IpodMusicGetter
                 }
                 else
                 {
-                    FileStream fShortcut = new FileStream(folderdestination + @"\log.txt", FileMode.Append, FileAccess.Write);
+                    FileStream fShortcut = new FileStream(Path.Combine(folderdestination, "log.txt"), FileMode.Append, FileAccess.Write);
                     StreamWriter sw = new StreamWriter(fShortcut);
                     sw.WriteLine(file + @" is not in a valid format");
                     sw.Dispose();
@@ -204,7 +204,7 @@ namespace IpodMusicGetter
             M4PTag tag = new M4PTag();
             using (FileStream fShortcut = new FileStream(File, FileMode.Open, FileAccess.Read))
             {
-                using (StreamReader sw = new StreamReader(fShortcut, System.Text.Encoding.Default))
+                using (StreamReader sw = new StreamReader(fShortcut, System.Text.Encoding.GetEncoding(1252)))
                 {
                     string info = sw.ReadToEnd();
                     var titleindex = info.IndexOf("©nam");
