@@ -223,7 +223,7 @@ namespace IpodMusicGetter
             int TitleIndex = info.IndexOf("TIT2");
             int ArtistIndex = info.IndexOf("TPE2");
             int ArtistIndex2 = info.IndexOf("TPE1");
-            if (ArtistIndex == -1 || ArtistIndex2 < ArtistIndex)
+            if (ArtistIndex == -1 || (ArtistIndex2 != -1 && ArtistIndex2 < ArtistIndex))
             {
                 ArtistIndex = ArtistIndex2;   
             }
@@ -318,7 +318,7 @@ namespace IpodMusicGetter
             {
                 using (BinaryReader r = new BinaryReader(f))
                 {
-                    r.BaseStream.Position = f.Length - 227;
+                    r.BaseStream.Position = f.Length - 355;
                     return r.ReadBytes((int)f.Length);
                 }
             }
@@ -378,9 +378,9 @@ namespace IpodMusicGetter
                 i++;
             }
 
-            ID3Tag tag = new ID3Tag();
-            tag.Artist = new string(cTrack).Replace("\0", "").Trim();
-            tag.Title = new string(cArtist).Replace("\0", "").Trim();
+            ID3Tag tag = ID3BytesToID3Struct(bRawID3E.Skip(227).ToArray());
+            tag.Artist += new string(cTrack).Replace("\0", "").TrimEnd();
+            tag.Title += new string(cArtist).Replace("\0", "").TrimEnd();
 
             return tag;
         }

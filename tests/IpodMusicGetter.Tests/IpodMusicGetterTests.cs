@@ -66,6 +66,11 @@ namespace IpodMusicGetter.Tests
             return Join("TAG", Field(title, 30), Field(artist, 30), Field("Album", 30), "2001", new byte[31]);
         }
 
+        static byte[] ExtendedId3v1(string title, string artist)
+        {
+            return Join("TAG+", Field(title, 60), Field(artist, 60), Field("", 60), new byte[43]);
+        }
+
         static byte[] Atom(string type, params object[] body)
         {
             var content = Join(body);
@@ -127,9 +132,14 @@ namespace IpodMusicGetter.Tests
         public void TagReadersNameTheCopiesByTheirRules()
         {
             var output = GetMusic(new IpodMusicGetter(),
-                ("F00/AAAA.mp3", Mp3(3, Frame23("TIT2", "Caf\u00e9 Song"), Frame23("TPE1", "Latin Tagger"), Frame23("TALB", "Album"))));
+                ("F00/AAAA.mp3", Mp3(3, Frame23("TIT2", "Caf\u00e9 Song"), Frame23("TPE1", "Latin Tagger"), Frame23("TALB", "Album"))),
+                ("F00/BBBB.mp3", Join(new byte[300], ExtendedId3v1("", ""), Id3v1("Sixth Song", "Extended Tag"))),
+                ("F00/CCCC.mp3", Join(new byte[300], ExtendedId3v1(" The Size", ""), Id3v1("A Title Longer Than Thirty But", "Long Tagger"))),
+                ("F00/DDDD.mp3", Mp3(3, Frame23("TIT2", "Seventh Song"), Frame23("TPE2", "Band Only"), Frame23("TALB", "Album"))),
+                ("F00/EEEE.mp3", Mp3(3, Frame23("TIT2", "Eighth Song"), Frame23("TPE1", "Lead Singer"), Frame23("TPE2", "Whole Band"), Frame23("TALB", "Album"))));
 
-            Assert.Equal(new[] { "Latin Tagger - Caf\u00e9 Song.mp3" },
+            Assert.Equal(new[] { "Band Only - Seventh Song.mp3", "Extended Tag - Sixth Song.mp3", "Latin Tagger - Caf\u00e9 Song.mp3",
+                                 "Lead Singer - Eighth Song.mp3", "Long Tagger - A Title Longer Than Thirty But The Size.mp3" },
                          Directory.GetFiles(output).Select(Path.GetFileName).OrderBy(name => name));
         }
 
