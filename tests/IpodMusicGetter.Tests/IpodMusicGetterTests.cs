@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -47,7 +46,7 @@ namespace IpodMusicGetter.Tests
 
         static byte[] Mp3(int version, params byte[][] frames)
         {
-            var body = Join(frames.Cast<object>().Concat(new object[] { new byte[200] }).ToArray());
+            var body = frames.SelectMany(frame => frame).Concat(new byte[200]).ToArray();
             return Join("ID3", new byte[] { (byte)version, 0, 0, 0, 0, (byte)(body.Length >> 7), (byte)(body.Length & 127) }, body, new byte[100]);
         }
 
