@@ -58,6 +58,10 @@ namespace IpodMusicGetter
         string[] sourceDirectories;
         private void GetMusic_Click(object sender, EventArgs e)
         {
+            if (string.IsNullOrEmpty(folderdestination) || string.IsNullOrEmpty(ipodsource))
+            {
+                return;
+            }
 
             GC.Collect();
 

@@ -125,6 +125,13 @@ namespace IpodMusicGetter.Tests
             Assert.Equal(new[] { notes + " is not in a valid format" }, File.ReadAllLines(Path.Combine(output, "log.txt")));
             typeof(IpodMusicGetter).GetMethod("ts_Elapsed", Members).Invoke(form, new object[] { null, null });
             Assert.Equal(100, ((ProgressBar)Get(form, "progressBar")).Value);
+
+            var unpicked = new IpodMusicGetter();
+            Click(unpicked, "GetMusic_Click");
+            typeof(IpodMusicGetter).GetField("ipodsource", Members).SetValue(unpicked, Get(form, "ipodsource"));
+            Click(unpicked, "GetMusic_Click");
+            Thread.Sleep(1000);
+            Assert.Equal(0.0, Get(unpicked, "dsprogress"));
         }
 
         [Fact]
