@@ -123,7 +123,7 @@ namespace IpodMusicGetter
                         {
                             try
                             {
-                                var tag = ReadID3v22TagFromInfo(info);
+                                var tag = ReadID3v23TagFromInfo(info);
                                 File.Copy(file, Path.Combine(folderdestination, ToFileName(tag.Artist + @" - " + tag.Title + ".mp3")), true);
                                 sw.Dispose();
                                 fShortcut.Dispose();
@@ -138,7 +138,7 @@ namespace IpodMusicGetter
                     {
                         try
                         {
-                            var tag = ReadID3v2TagFromInfo(info);
+                            var tag = ReadID3v22TagFromInfo(info);
                             File.Copy(file, Path.Combine(folderdestination, ToFileName(tag.Artist + @" - " + tag.Title + ".mp3")), true);
                             sw.Dispose();
                             fShortcut.Dispose();
@@ -221,7 +221,7 @@ namespace IpodMusicGetter
         }
 
 
-        private ID3Tag ReadID3v22TagFromInfo(string info)
+        private ID3Tag ReadID3v23TagFromInfo(string info)
         {
             ID3Tag tag = new ID3Tag();
             int TitleIndex = info.IndexOf("TIT2");
@@ -293,7 +293,7 @@ namespace IpodMusicGetter
             return tag;
         }
 
-        private ID3Tag ReadID3v2TagFromInfo(string info)
+        private ID3Tag ReadID3v22TagFromInfo(string info)
         {
             ID3Tag tag = new ID3Tag();
             int TitleIndex = info.IndexOf("TT2");
