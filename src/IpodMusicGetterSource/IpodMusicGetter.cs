@@ -335,25 +335,25 @@ namespace IpodMusicGetter
                                                     typeof(ID3TagByte));
             handle.Free();
 
-            char[] cTrack = new char[body.bArtistsName.Length];
-            char[] cArtist = new char[body.bTrackName.Length];
+            char[] cArtist = new char[body.bArtistsName.Length];
+            char[] cTrack = new char[body.bTrackName.Length];
 
             int i = 0;
             foreach (byte Char in body.bArtistsName)
             {
-                cTrack[i] = Convert.ToChar(Char);
+                cArtist[i] = Convert.ToChar(Char);
                 i++;
             }
             i = 0;
             foreach (byte Char in body.bTrackName)
             {
-                cArtist[i] = Convert.ToChar(Char);
+                cTrack[i] = Convert.ToChar(Char);
                 i++;
             }
 
             ID3Tag tag = new ID3Tag();
-            tag.Artist = new string(cTrack).Replace("\0", "").Trim();
-            tag.Title = new string(cArtist).Replace("\0", "").Trim();
+            tag.Artist = new string(cArtist).Replace("\0", "").Trim();
+            tag.Title = new string(cTrack).Replace("\0", "").Trim();
 
             return tag;
         }
@@ -366,25 +366,25 @@ namespace IpodMusicGetter
                                                     typeof(ID3ETagByte));
             handle.Free();
 
-            char[] cTrack = new char[body.bArtistsName.Length];
-            char[] cArtist = new char[body.bTrackName.Length];
+            char[] cArtist = new char[body.bArtistsName.Length];
+            char[] cTrack = new char[body.bTrackName.Length];
 
             int i = 0;
             foreach (byte Char in body.bArtistsName)
             {
-                cTrack[i] = Convert.ToChar(Char);
+                cArtist[i] = Convert.ToChar(Char);
                 i++;
             }
             i = 0;
             foreach (byte Char in body.bTrackName)
             {
-                cArtist[i] = Convert.ToChar(Char);
+                cTrack[i] = Convert.ToChar(Char);
                 i++;
             }
 
             ID3Tag tag = ID3BytesToID3Struct(bRawID3E.Skip(227).ToArray());
-            tag.Artist += new string(cTrack).Replace("\0", "").TrimEnd();
-            tag.Title += new string(cArtist).Replace("\0", "").TrimEnd();
+            tag.Artist += new string(cArtist).Replace("\0", "").TrimEnd();
+            tag.Title += new string(cTrack).Replace("\0", "").TrimEnd();
 
             return tag;
         }
