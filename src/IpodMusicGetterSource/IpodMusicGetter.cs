@@ -115,8 +115,8 @@ namespace IpodMusicGetter
                 else if (file.EndsWith("mp3"))
                 {
                     FileStream fShortcut = new FileStream(file, FileMode.Open, FileAccess.Read);
-                    StreamReader sw = new StreamReader(fShortcut, System.Text.Encoding.GetEncoding(1252));
-                    string info = sw.ReadToEnd();
+                    StreamReader sr = new StreamReader(fShortcut, System.Text.Encoding.GetEncoding(1252));
+                    string info = sr.ReadToEnd();
                     if (info.Contains("TIT2"))
                     {
                         if (info.Contains("TPE2") || info.Contains("TPE1"))
@@ -125,7 +125,7 @@ namespace IpodMusicGetter
                             {
                                 var tag = ReadID3v23TagFromInfo(info);
                                 File.Copy(file, Path.Combine(folderdestination, ToFileName(tag.Artist + @" - " + tag.Title + ".mp3")), true);
-                                sw.Dispose();
+                                sr.Dispose();
                                 fShortcut.Dispose();
                                 continue;
                             }
@@ -140,7 +140,7 @@ namespace IpodMusicGetter
                         {
                             var tag = ReadID3v22TagFromInfo(info);
                             File.Copy(file, Path.Combine(folderdestination, ToFileName(tag.Artist + @" - " + tag.Title + ".mp3")), true);
-                            sw.Dispose();
+                            sr.Dispose();
                             fShortcut.Dispose();
                             continue;
                         }
@@ -154,7 +154,7 @@ namespace IpodMusicGetter
                         {
                             var tag = ID3EBytesToID3EStruct(ReadID3EFromFileToByte(file));
                             File.Copy(file, Path.Combine(folderdestination, ToFileName(tag.Artist + @" - " + tag.Title + ".mp3")), true);
-                            sw.Dispose();
+                            sr.Dispose();
                             fShortcut.Dispose();
                             continue;
                         }
@@ -168,7 +168,7 @@ namespace IpodMusicGetter
                         {
                             var tag = ID3BytesToID3Struct(ReadID3FromFileToByte(file));
                             File.Copy(file, Path.Combine(folderdestination, ToFileName(tag.Artist + @" - " + tag.Title + ".mp3")), true);
-                            sw.Dispose();
+                            sr.Dispose();
                             fShortcut.Dispose();
                             continue;
                         }
@@ -176,7 +176,7 @@ namespace IpodMusicGetter
                         { 
                         }
                     }
-                    sw.Dispose();
+                    sr.Dispose();
                     fShortcut.Dispose();
                 }
                 else
@@ -208,9 +208,9 @@ namespace IpodMusicGetter
             M4PTag tag = new M4PTag();
             using (FileStream fShortcut = new FileStream(File, FileMode.Open, FileAccess.Read))
             {
-                using (StreamReader sw = new StreamReader(fShortcut, System.Text.Encoding.GetEncoding(1252)))
+                using (StreamReader sr = new StreamReader(fShortcut, System.Text.Encoding.GetEncoding(1252)))
                 {
-                    string info = sw.ReadToEnd();
+                    string info = sr.ReadToEnd();
                     var titleindex = info.IndexOf("©nam");
                     var artistindex = info.IndexOf("©ART");
                     tag.Title = info.Substring(titleindex+16, 200).Split(new string[] { "\0\0\0" }, StringSplitOptions.RemoveEmptyEntries)[0].TrimStart('\0');
