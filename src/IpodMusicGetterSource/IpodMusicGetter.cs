@@ -203,10 +203,10 @@ namespace IpodMusicGetter
             sw.Dispose();
             fShortcut.Dispose();
         }
-        private M4PTag ReadTagFromFile(string File)
+        private M4PTag ReadTagFromFile(string file)
         {
             M4PTag tag = new M4PTag();
-            using (FileStream fShortcut = new FileStream(File, FileMode.Open, FileAccess.Read))
+            using (FileStream fShortcut = new FileStream(file, FileMode.Open, FileAccess.Read))
             {
                 using (StreamReader sr = new StreamReader(fShortcut, System.Text.Encoding.GetEncoding(1252)))
                 {
