@@ -88,9 +88,9 @@ namespace IpodMusicGetter
             
         }
 
-        private void GetFilesAndConvert(Object sourceDirectories)
+        private void GetFilesAndConvert(Object folders)
         {
-            foreach (var folder in (string[])sourceDirectories)
+            foreach (var folder in (string[])folders)
             {
                 var files = Directory.GetFiles(folder);
                 ConvertToProperName(files);
