@@ -114,8 +114,8 @@ namespace IpodMusicGetter
                 }
                 else if (file.EndsWith("mp3"))
                 {
-                    FileStream fShortcut = new FileStream(file, FileMode.Open, FileAccess.Read);
-                    StreamReader sr = new StreamReader(fShortcut, System.Text.Encoding.GetEncoding(1252));
+                    FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read);
+                    StreamReader sr = new StreamReader(fs, System.Text.Encoding.GetEncoding(1252));
                     string info = sr.ReadToEnd();
                     if (info.Contains("TIT2"))
                     {
@@ -126,7 +126,7 @@ namespace IpodMusicGetter
                                 var tag = ReadID3v23TagFromInfo(info);
                                 File.Copy(file, Path.Combine(folderdestination, ToFileName(tag.Artist + @" - " + tag.Title + ".mp3")), true);
                                 sr.Dispose();
-                                fShortcut.Dispose();
+                                fs.Dispose();
                                 continue;
                             }
                             catch (Exception)
@@ -141,7 +141,7 @@ namespace IpodMusicGetter
                             var tag = ReadID3v22TagFromInfo(info);
                             File.Copy(file, Path.Combine(folderdestination, ToFileName(tag.Artist + @" - " + tag.Title + ".mp3")), true);
                             sr.Dispose();
-                            fShortcut.Dispose();
+                            fs.Dispose();
                             continue;
                         }
                         catch (Exception)
@@ -155,7 +155,7 @@ namespace IpodMusicGetter
                             var tag = ID3EBytesToID3EStruct(ReadID3EFromFileToByte(file));
                             File.Copy(file, Path.Combine(folderdestination, ToFileName(tag.Artist + @" - " + tag.Title + ".mp3")), true);
                             sr.Dispose();
-                            fShortcut.Dispose();
+                            fs.Dispose();
                             continue;
                         }
                         catch (Exception)
@@ -169,7 +169,7 @@ namespace IpodMusicGetter
                             var tag = ID3BytesToID3Struct(ReadID3FromFileToByte(file));
                             File.Copy(file, Path.Combine(folderdestination, ToFileName(tag.Artist + @" - " + tag.Title + ".mp3")), true);
                             sr.Dispose();
-                            fShortcut.Dispose();
+                            fs.Dispose();
                             continue;
                         }
                         catch (Exception)
@@ -177,15 +177,15 @@ namespace IpodMusicGetter
                         }
                     }
                     sr.Dispose();
-                    fShortcut.Dispose();
+                    fs.Dispose();
                 }
                 else
                 {
-                    FileStream fShortcut = new FileStream(Path.Combine(folderdestination, "log.txt"), FileMode.Append, FileAccess.Write);
-                    StreamWriter sw = new StreamWriter(fShortcut);
+                    FileStream fs = new FileStream(Path.Combine(folderdestination, "log.txt"), FileMode.Append, FileAccess.Write);
+                    StreamWriter sw = new StreamWriter(fs);
                     sw.WriteLine(file + @" is not in a valid format");
                     sw.Dispose();
-                    fShortcut.Dispose();
+                    fs.Dispose();
                 }
             }
             
@@ -197,18 +197,18 @@ namespace IpodMusicGetter
         }
         private void LogBytes(string file, string info)
         {
-            FileStream fShortcut = new FileStream(folderdestination + @"\" + file.Substring(file.Length - 9, 5) + ".txt", FileMode.Create, FileAccess.Write);
-            StreamWriter sw = new StreamWriter(fShortcut);
+            FileStream fs = new FileStream(folderdestination + @"\" + file.Substring(file.Length - 9, 5) + ".txt", FileMode.Create, FileAccess.Write);
+            StreamWriter sw = new StreamWriter(fs);
             sw.WriteLine(info);
             sw.Dispose();
-            fShortcut.Dispose();
+            fs.Dispose();
         }
         private M4PTag ReadTagFromFile(string file)
         {
             M4PTag tag = new M4PTag();
-            using (FileStream fShortcut = new FileStream(file, FileMode.Open, FileAccess.Read))
+            using (FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read))
             {
-                using (StreamReader sr = new StreamReader(fShortcut, System.Text.Encoding.GetEncoding(1252)))
+                using (StreamReader sr = new StreamReader(fs, System.Text.Encoding.GetEncoding(1252)))
                 {
                     string info = sr.ReadToEnd();
                     var titleindex = info.IndexOf("©nam");
